@@ -192,8 +192,9 @@ namespace XPGuard.XPilotBridge
 
         private void Attempt(int n)
         {
-            // At most five attempts, 4000 ms apart, so the last one is about 16 s after the first.
-            if (_connected || n > 5) return;
+            // At most five attempts, 4000 ms apart, so the last one is about 16 s after the first,
+            // and none once the session has ended.
+            if (_stopped || _connected || n > 5) return;
             try
             {
                 if (_observer) _broker!.RequestConnectAsObserver(_callsign);

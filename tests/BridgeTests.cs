@@ -168,6 +168,16 @@ namespace XPGuard.XPilotBridge.Tests
             Marker("xpilot-reload.json");
             _broker.Disconnect();   // with the marker there, a live plug-in would ask at once
             Assert.False(_broker.Connected);
+
+            // A retry queued before the session ended is not sent once the sim is ready.
+            await Connect("ABC123", "B738");
+            _broker.SimReady = false;
+            Marker("xpilot-reload.json");
+            _broker.Disconnect();
+            _broker.EndSession();
+            _broker.SimReady = true;
+            await Task.Delay(4500);
+            Assert.False(_broker.Connected);
         }
 
         [AvaloniaFact]
