@@ -272,9 +272,9 @@ namespace XPGuard.XPilotBridge
         {
             // Reset on every call, so a type found on an earlier tick cannot carry over.
             _goType = "";
-            bool named = false;
-            try { named = System.IO.File.Exists(ReloadPath); } catch { }
-            if (!named) return false;
+            bool exists = false;
+            try { exists = System.IO.File.Exists(ReloadPath); } catch { }
+            if (!exists) return false;
 
             // A type encoded in a marker's file name is tried first. The marker's contents are
             // used only when that yields nothing.
@@ -319,7 +319,7 @@ namespace XPGuard.XPilotBridge
         static string Decode(byte[] b)
         {
             if (b == null) return "";
-            var sb = new char[b.Length];
+            var chars = new char[b.Length];
             int n = 0;
             for (int i = 0; i < b.Length; i++)
             {
@@ -329,9 +329,9 @@ namespace XPGuard.XPilotBridge
                 // Every byte at or below 0x20 is skipped, which covers space, CR, LF and all
                 // control characters.
                 if (c == 0x20 || c == 0x0D || c == 0x0A || c <= 0x20) continue;
-                sb[n++] = c;
+                chars[n++] = c;
             }
-            return new string(sb, 0, n);
+            return new string(chars, 0, n);
         }
 
         /// Any leftovers from an earlier session.
